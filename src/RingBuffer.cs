@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Drawing;
 using System.Windows.Forms;
-using Log;
 
 using SizeI = System.Drawing.Size;
 
