@@ -355,10 +355,9 @@ namespace ScrollZoomWindow
                 // Number of 5-pixel cells that fit the width; each cell is drawn 3 px wide,
                 // leaving a 2 px gap. A width of 100 with a 0 border gives 20 cells.
                 int intervalCount = (int)((realWidth - BorderWidth) / interval);
-                // The fraction divides Value by the range without subtracting Minimum, so it
-                // matches the fill only when Minimum is 0; at Value 50 of 100 it gives 10 of 20
-                // cells.
-                int viewableInterval = (int)((float)intervalCount * ((float)val / (float)(Maximum - Minimum)));
+                // The fraction is Value's distance above Minimum over the range; at Value 50 of
+                // 0 to 100 it gives 10 of 20 cells.
+                int viewableInterval = (int)((float)intervalCount * ((float)(val - Minimum) / (float)(Maximum - Minimum)));
 
 
 

@@ -60,7 +60,7 @@ namespace Rendering
         /// </summary>
         public static void ToggleFullscreen(this Form form)
         {
-            if (form.WindowState != FormWindowState.Maximized)
+            if (!form.IsFullscreen())
             {
                 form.FormBorderStyle = FormBorderStyle.None;
                 form.WindowState = FormWindowState.Maximized;
