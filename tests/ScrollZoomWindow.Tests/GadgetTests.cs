@@ -6,6 +6,13 @@ namespace ScrollZoomWindow.Tests
 {
     public class GadgetTests
     {
+        /// <summary>Takes a gadget out of MyGui, so that no window of a later test draws it.</summary>
+        static T Unregistered<T>(T gadget) where T : MyGadget
+        {
+            MyGui.Gadgets.Remove(gadget);
+            return gadget;
+        }
+
         /// <summary>Cells are 3 px wide, every 5 px.</summary>
         static int LitCells(MyProgressBar bar)
         {
@@ -17,8 +24,7 @@ namespace ScrollZoomWindow.Tests
         [Fact]
         public void ProgressBarLightsCellsAboveMinimum()
         {
-            var bar = new MyProgressBar { Size = new Size(100, 10) };
-            MyGui.Gadgets.Remove(bar);
+            var bar = Unregistered(new MyProgressBar { Size = new Size(100, 10) });
             bar.Maximum = 120;
             bar.Minimum = 20;
 
@@ -28,6 +34,35 @@ namespace ScrollZoomWindow.Tests
             Assert.Equal(10, LitCells(bar));
             bar.Value = 20;
             Assert.Equal(0, LitCells(bar));
+        }
+
+        [Fact]
+        public void ProgressBarClampsValueAndLimits()
+        {
+            var bar = Unregistered(new MyProgressBar());
+            bar.Value = 150;
+            Assert.Equal(100, bar.Value);
+            bar.Value = -5;
+            Assert.Equal(0, bar.Value);
+
+            bar.Minimum = 200;
+            Assert.Equal(100, bar.Minimum);
+            bar.Minimum = 10;
+            bar.Maximum = 5;
+            Assert.Equal(10, bar.Maximum);
+        }
+
+        [Fact]
+        public void LabelAutoSizesToItsLinesPlusPadding()
+        {
+            var label = Unregistered(new MyLabel("ab\ncdef"));
+            label.OnPaint(new RecordingRenderer());
+            Assert.Equal(new Size(4 * 7 + 10, 2 * 10 + 5), label.Size);
+
+            label.AutoSize = false;
+            label.Size = new Size(200, 30);
+            label.OnPaint(new RecordingRenderer());
+            Assert.Equal(new Size(200, 30), label.Size);
         }
     }
 }

@@ -62,10 +62,25 @@ namespace ScrollZoomWindow.Tests
             return bmp;
         }
 
+        public MyLabel RegionLabel { get { return (MyLabel)Gadgets[0]; } }
+        public MyLabel ZoomLabel { get { return (MyLabel)Gadgets[1]; } }
+        public MyProgressBar Autofocus { get { return (MyProgressBar)Gadgets[2]; } }
+        public LoadingInfo Loading { get { return (LoadingInfo)Gadgets[3]; } }
+        public MyLabel ErrorLabel { get { return (MyLabel)Gadgets[4]; } }
+
         public void Live(Bitmap frame)
         {
             Window.Start();
             Window.UpdateImage(frame);
+        }
+
+        /// <summary>Goes live with a frame and waits until the render thread has taken it.</summary>
+        public void Show(Bitmap frame)
+        {
+            var size = frame.Size;
+            Live(frame);
+            Assert.True(WaitFor(() => Window.DataSize == size));
+            Pump(200);
         }
 
         public static void Pump(int ms)
