@@ -33,14 +33,14 @@ namespace ScrollZoomWindow
 
         /// <summary>
         /// Clears the scaling and rotation left by image drawing so that gadgets draw in plain
-        /// screen pixels.
+        /// screen pixels. Children, also registered, are drawn only under their parent.
         /// </summary>
         public static void Render()
         {
             Renderer.Scaling = new SizeF(1, 1);
             Renderer.Rotation = 0;
 
-            foreach (var g in Gadgets)
+            foreach (var g in Gadgets.Where(g => !Gadgets.Any(p => p.Controls.Contains(g))))
                 RenderGadget(g, g.Location);
         }
 

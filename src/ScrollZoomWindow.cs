@@ -238,15 +238,14 @@ namespace ScrollZoomWindow
 
         void control_ParentChanged(object sender, EventArgs e)
         {
+            MouseWheel -= parent_MouseWheel;
             MouseWheel += parent_MouseWheel;
         }
 
         void parent_MouseWheel(object sender, MouseEventArgs e)
         {
+            // The control's own wheel event is already in its client coordinates.
             Point zoomPoint = e.Location;
-            // The event location is shifted by the control's position in its parent before it is
-            // used as a zoom point.
-            zoomPoint.Offset(-Left, -Top);
 
 
             // The data point under the cursor is taken before zooming. Afterwards the cursor is

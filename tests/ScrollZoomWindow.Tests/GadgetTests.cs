@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Xunit;
@@ -50,6 +51,37 @@ namespace ScrollZoomWindow.Tests
             bar.Minimum = 10;
             bar.Maximum = 5;
             Assert.Equal(10, bar.Maximum);
+        }
+
+        /// <summary>Notes the origin it is drawn at.</summary>
+        class Probe : MyGadget
+        {
+            public readonly List<PointF> DrawnAt = new List<PointF>();
+            public Probe() : base("") { }
+            public override void OnPaint(Rendering.IRenderer renderer) { DrawnAt.Add(renderer.Origin); }
+        }
+
+        [Fact]
+        public void ChildGadgetIsDrawnOnlyUnderItsVisibleParent()
+        {
+            var parent = new Probe { Location = new Point(100, 50) };
+            var child = new Probe { Location = new Point(10, 5) };
+            parent.Controls.Add(child);
+            try
+            {
+                MyGui.Reset(new RecordingRenderer());
+                MyGui.Render();
+                Assert.Equal(new[] { new PointF(110, 55) }, child.DrawnAt);
+
+                parent.Visible = false;
+                MyGui.Render();
+                Assert.Single(child.DrawnAt);
+            }
+            finally
+            {
+                MyGui.Gadgets.Remove(parent);
+                MyGui.Gadgets.Remove(child);
+            }
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ScrollZoomWindow.Tests
@@ -54,6 +55,17 @@ namespace ScrollZoomWindow.Tests
                 Assert.Equal(50f, host.Window.ZoomFactor);
                 host.Window.ZoomFactor = 0;
                 Assert.Equal(0.5f, host.Window.ZoomFactor);
+
+                // The wheel point is the control's own, wherever the control sits on the form.
+                host.Window.ZoomFactor = 2;
+                host.Window.Wheel(100, 100, 120);
+                var zoomedAt100 = host.Window.Origin;
+                host.Window.Dock = DockStyle.None;
+                host.Window.Bounds = new Rectangle(30, 20, 415, 315);
+                host.Window.ZoomFactor = 0;
+                host.Window.ZoomFactor = 2;
+                host.Window.Wheel(100, 100, 120);
+                Assert.Equal(zoomedAt100, host.Window.Origin);
             }
         }
 
