@@ -153,9 +153,8 @@ namespace ScrollZoomWindow
         {
             _fadeIn = true;
             _fadeOut = false;
-            // TimeOfDay restarts at midnight, so a fade that crosses midnight sees a negative
-            // elapsed time.
-            _fadeTime = DateTime.Now.TimeOfDay.TotalMilliseconds; 
+            // Milliseconds since year 1 in UTC, so a fade may run across midnight.
+            _fadeTime = TimeSpan.FromTicks(DateTime.UtcNow.Ticks).TotalMilliseconds; 
             Visible = true;
         }
 
@@ -163,7 +162,7 @@ namespace ScrollZoomWindow
         {
             _fadeIn = false;
             _fadeOut = true;
-            _fadeTime = DateTime.Now.TimeOfDay.TotalMilliseconds;
+            _fadeTime = TimeSpan.FromTicks(DateTime.UtcNow.Ticks).TotalMilliseconds;
         }
 
         /// <summary>
@@ -175,7 +174,7 @@ namespace ScrollZoomWindow
         {
             if (_fadeIn)
             {
-                var now2 = DateTime.Now.TimeOfDay.TotalMilliseconds;
+                var now2 = TimeSpan.FromTicks(DateTime.UtcNow.Ticks).TotalMilliseconds;
                 var diff = now2 - _fadeTime;
                 diff = Math.Min(diff, _fadeTime);
                 Alpha = Math.Min(1, (float)diff / (float)FadeInTime);
@@ -188,7 +187,7 @@ namespace ScrollZoomWindow
             }
             else if (_fadeOut)
             {
-                var now2 = DateTime.Now.TimeOfDay.TotalMilliseconds;
+                var now2 = TimeSpan.FromTicks(DateTime.UtcNow.Ticks).TotalMilliseconds;
                 var diff = now2 - _fadeTime;
                 diff -= FadeDelay;
                 if (diff > 0)
@@ -557,9 +556,9 @@ namespace ScrollZoomWindow
             // measures each line again.
             var ll = strs.Select(line => new { Text = line, Width = renderer.MeasureString(line, _internalFont).Width, Height = renderer.MeasureString(line, _internalFont).Height });
             float maxWidth = ll.Max(li => li.Width);
-            // The block height is the sum of line heights, while drawing advances by 1.2 times
-            // each height, so vertical centering ignores the extra spacing.
-            float maxHeight = ll.Sum(li => li.Height);
+            // Drawing advances by 1.2 times each line's height, so the block adds that spacing
+            // to every line but the last.
+            float maxHeight = ll.Sum(li => li.Height) + ll.Take(strs.Length - 1).Sum(li => li.Height * 0.2f);
             TextSize = new SizeF(maxWidth, maxHeight);
             if (AutoSize)
             {

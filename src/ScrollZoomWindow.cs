@@ -233,6 +233,12 @@ namespace ScrollZoomWindow
             {
                 _renderThread.Stop();
             }
+            _timer.Dispose();
+            _timerRoiInfo.Dispose();
+            if (_currentFrame != null)
+                _currentFrame.Dispose();
+            if (_renderer != null)
+                _renderer.Dispose();
         }
 
 
@@ -584,6 +590,7 @@ namespace ScrollZoomWindow
                 // Draw a simple rendering of the control.
                 Brush backgroundBrush = new SolidBrush(Color.FromArgb(22, 81, 156));
                 pe.Graphics.FillRectangle(backgroundBrush, pe.ClipRectangle);
+                backgroundBrush.Dispose();
             }
             else
             {
@@ -721,7 +728,7 @@ namespace ScrollZoomWindow
 
                 // Clearing _newImage makes Live state draw nothing until the next UpdateImage
                 // supplies a frame. This is also why the value is not compared with the old state.
-                _newImage = null;
+                lock (_lock) { if (_newImage != null) _newImage.Dispose(); _newImage = null; }
             }
         }
 
@@ -831,7 +838,7 @@ namespace ScrollZoomWindow
             float middleY = r.Top + (r.Bottom - r.Top) / 2;
 
             _renderer.Filter = FilterMode.Bilinear;
-            _renderer.Blending = BlendMode.Add;
+            _renderer.Blending = BlendMode.Alpha;
 
             _renderer.Color = Color.Black;
             _renderer.Alpha = 0.5f;
@@ -1004,7 +1011,7 @@ namespace ScrollZoomWindow
 
         public void End()
         {
-            _newImage = null;
+            lock (_lock) { if (_newImage != null) _newImage.Dispose(); _newImage = null; }
             _loadingInfo.Location = new Point(Size.Width / 2,
                                                                Size.Height / 2);
             _loadingInfo.Visible = true;
@@ -1020,14 +1027,14 @@ namespace ScrollZoomWindow
 
         public void ShowError(string message)
         {
-            _newImage = null;
+            lock (_lock) { if (_newImage != null) _newImage.Dispose(); _newImage = null; }
             _errorInfo.Text = message;
             State = ViewState.Error;
         }
 
         public void Start()
         {
-            _newImage = null;
+            lock (_lock) { if (_newImage != null) _newImage.Dispose(); _newImage = null; }
             _loadingInfo.Visible = false;
             _errorInfo.Visible = false;
             State = ViewState.Live;

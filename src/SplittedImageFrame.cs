@@ -164,8 +164,9 @@ namespace ScrollZoomWindow
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Util.Log.WriteException(e);
             }
             renderer.Effect = null;
         }

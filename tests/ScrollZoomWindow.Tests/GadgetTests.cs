@@ -89,7 +89,8 @@ namespace ScrollZoomWindow.Tests
         {
             var label = Unregistered(new MyLabel("ab\ncdef"));
             label.OnPaint(new RecordingRenderer());
-            Assert.Equal(new Size(4 * 7 + 10, 2 * 10 + 5), label.Size);
+            // The first line advances by 1.2 times its height.
+            Assert.Equal(new Size(4 * 7 + 10, 12 + 10 + 5), label.Size);
 
             label.AutoSize = false;
             label.Size = new Size(200, 30);
