@@ -1011,7 +1011,6 @@ namespace ScrollZoomWindow
 
         public void End()
         {
-            lock (_lock) { if (_newImage != null) _newImage.Dispose(); _newImage = null; }
             _loadingInfo.Location = new Point(Size.Width / 2,
                                                                Size.Height / 2);
             _loadingInfo.Visible = true;
@@ -1027,14 +1026,12 @@ namespace ScrollZoomWindow
 
         public void ShowError(string message)
         {
-            lock (_lock) { if (_newImage != null) _newImage.Dispose(); _newImage = null; }
             _errorInfo.Text = message;
             State = ViewState.Error;
         }
 
         public void Start()
         {
-            lock (_lock) { if (_newImage != null) _newImage.Dispose(); _newImage = null; }
             _loadingInfo.Visible = false;
             _errorInfo.Visible = false;
             State = ViewState.Live;
