@@ -174,8 +174,8 @@ namespace ScrollZoomWindow
         {
             if (_fadeIn)
             {
-                var now2 = TimeSpan.FromTicks(DateTime.UtcNow.Ticks).TotalMilliseconds;
-                var diff = now2 - _fadeTime;
+                var now = TimeSpan.FromTicks(DateTime.UtcNow.Ticks).TotalMilliseconds;
+                var diff = now - _fadeTime;
                 diff = Math.Min(diff, _fadeTime);
                 Alpha = Math.Min(1, (float)diff / (float)FadeInTime);
                 if (Alpha > 0)
@@ -187,8 +187,8 @@ namespace ScrollZoomWindow
             }
             else if (_fadeOut)
             {
-                var now2 = TimeSpan.FromTicks(DateTime.UtcNow.Ticks).TotalMilliseconds;
-                var diff = now2 - _fadeTime;
+                var now = TimeSpan.FromTicks(DateTime.UtcNow.Ticks).TotalMilliseconds;
+                var diff = now - _fadeTime;
                 diff -= FadeDelay;
                 if (diff > 0)
                 {
@@ -461,33 +461,33 @@ namespace ScrollZoomWindow
                     LoadingCount = 0;
                 }
 
-                int ic = (int)LoadingCount;
+                int dot = (int)LoadingCount;
 
                 for (int i = 0; i < count; i++)
                 {
                     // Util.Math2.Sin and Cos are passed degrees, in steps of 30.
-                    var x = -Util.Math2.Sin((float)(ic * interval)) * 50.0f;
-                    var y = +Util.Math2.Cos((float)(ic * interval)) * 50.0f;
+                    var x = -Util.Math2.Sin((float)(dot * interval)) * 50.0f;
+                    var y = +Util.Math2.Cos((float)(dot * interval)) * 50.0f;
 
                     // The leading dot i=0 is the largest and brightest; trailing dots shrink to
                     // half size and dim toward gray 100, which gives the tail effect.
-                    var idx = 1.0f-(float)i / (float)count;
-                    var size = 12.0f * (0.5f + 0.5f*idx);
-                    var hs = size * 0.5f;
+                    var weight = 1.0f-(float)i / (float)count;
+                    var size = 12.0f * (0.5f + 0.5f*weight);
+                    var halfSize = size * 0.5f;
 
-                    var c = 100 + (int)(idx*155.0);
+                    var c = 100 + (int)(weight*155.0);
 
                     renderer.Color = Color.FromArgb(100, 100, 100);
-                    renderer.DrawOval(center.X + x-hs, center.Y + y-hs, size, size);
+                    renderer.DrawOval(center.X + x-halfSize, center.Y + y-halfSize, size, size);
 
                     renderer.Color = Color.FromArgb(c,c,c);
-                    renderer.DrawOval(center.X + x-(hs-1), center.Y + y-(hs-1), size-2, size-2);
+                    renderer.DrawOval(center.X + x-(halfSize-1), center.Y + y-(halfSize-1), size-2, size-2);
 
                     // Walks backward around the circle so the tail trails behind the lit dot.
-                    ic--;
-                    if(ic < 0)
+                    dot--;
+                    if(dot < 0)
                     {
-                        ic = count - 1;
+                        dot = count - 1;
                     }
                     
                 }
@@ -554,11 +554,11 @@ namespace ScrollZoomWindow
             var strs = Text.Split('\n');
             // This query is lazy, so every later enumeration (Max, Sum, and the draw loop)
             // measures each line again.
-            var ll = strs.Select(line => new { Text = line, Width = renderer.MeasureString(line, _internalFont).Width, Height = renderer.MeasureString(line, _internalFont).Height });
-            float maxWidth = ll.Max(li => li.Width);
+            var lines = strs.Select(line => new { Text = line, Width = renderer.MeasureString(line, _internalFont).Width, Height = renderer.MeasureString(line, _internalFont).Height });
+            float maxWidth = lines.Max(li => li.Width);
             // Drawing advances by 1.2 times each line's height, so the block adds that spacing
             // to every line but the last.
-            float maxHeight = ll.Sum(li => li.Height) + ll.Take(strs.Length - 1).Sum(li => li.Height * 0.2f);
+            float maxHeight = lines.Sum(li => li.Height) + lines.Take(strs.Length - 1).Sum(li => li.Height * 0.2f);
             TextSize = new SizeF(maxWidth, maxHeight);
             if (AutoSize)
             {
@@ -592,7 +592,7 @@ namespace ScrollZoomWindow
 
             }
 
-            foreach (var li in ll)
+            foreach (var li in lines)
             {
                 float offsetX = 0;
                 switch (this.TextAlign)

@@ -50,8 +50,8 @@ namespace ScrollZoomWindow
 		public PointF DataPointFromWindowPoint(PointF windowPoint)
 		{
 			Point windowCenter = _window.ClientRectangle.CenterPoint();
-			PointF tmp = windowPoint - ExtensionMethods.ToSizeF(windowCenter.ToPointF());
-			return _center + tmp.Divide(_scale).ToSizeF();
+			PointF offset = windowPoint - ExtensionMethods.ToSizeF(windowCenter.ToPointF());
+			return _center + offset.Divide(_scale).ToSizeF();
 		}
 		public PointF WindowPointFromDataPoint(PointF dataPoint)
 		{

@@ -244,11 +244,11 @@ namespace ScrollZoomWindow
 
         void control_ParentChanged(object sender, EventArgs e)
         {
-            MouseWheel -= parent_MouseWheel;
-            MouseWheel += parent_MouseWheel;
+            MouseWheel -= control_MouseWheel;
+            MouseWheel += control_MouseWheel;
         }
 
-        void parent_MouseWheel(object sender, MouseEventArgs e)
+        void control_MouseWheel(object sender, MouseEventArgs e)
         {
             // The control's own wheel event is already in its client coordinates.
             Point zoomPoint = e.Location;
@@ -271,7 +271,7 @@ namespace ScrollZoomWindow
 
             Cursor.Position = PointToScreen(_controller.WindowPointFromDataPoint(dataPoint).Round());
 
-            UpdateZoomTexture();
+            ShowZoomInfo();
             Redraw();
         }
 
@@ -932,7 +932,7 @@ namespace ScrollZoomWindow
         {
             CreateRenderer();
             CreateImages();
-            UpdateZoomTexture();
+            ShowZoomInfo();
         }
         //==========
         IEffect _effect;
@@ -1146,7 +1146,7 @@ namespace ScrollZoomWindow
                 // Every zoom change makes the zoom label fully visible again, after which the
                 // timer fades it out.
                 _controller.ZoomFactor = value;
-                UpdateZoomTexture();
+                ShowZoomInfo();
                 Redraw();
             }
         }
@@ -1361,17 +1361,17 @@ namespace ScrollZoomWindow
             // Rounds half down: only a fraction above 0.5 goes up. Example: SnapSize 640 wide,
             // width 0.2509 gives 160.576, which becomes 161 and is stored back as 161/640. A value
             // of exactly 160.5 stays at 160.
-            int intX = (int)r.Width;
-            r.Width = (r.Width - intX > 0.5f) ? intX + 1 : intX;
+            int intWidth = (int)r.Width;
+            r.Width = (r.Width - intWidth > 0.5f) ? intWidth + 1 : intWidth;
 
-            int intY = (int)r.Height;
-            r.Height = (r.Height - intY > 0.5f) ? intY + 1 : intY;
+            int intHeight = (int)r.Height;
+            r.Height = (r.Height - intHeight > 0.5f) ? intHeight + 1 : intHeight;
 
-            int intX2 = (int)r.X;
-            r.X = (r.X - intX2 > 0.5f) ? intX2 + 1 : intX2;
+            int intX = (int)r.X;
+            r.X = (r.X - intX > 0.5f) ? intX + 1 : intX;
 
-            int intY2 = (int)r.Y;
-            r.Y = (r.Y - intY2 > 0.5f) ? intY2 + 1 : intY2;
+            int intY = (int)r.Y;
+            r.Y = (r.Y - intY > 0.5f) ? intY + 1 : intY;
 
             mCropRectangle = new RectangleF(r.X / width,
                                                                     r.Y / height,
@@ -1379,61 +1379,61 @@ namespace ScrollZoomWindow
                                                                     r.Height / height);
         }
 
-        PointF TransformPoint(Point p1)
+        PointF TransformPoint(Point p)
         {
-            int sw = _controller.ImageSize.Width;
-            int sh = _controller.ImageSize.Height;
+            int imageWidth = _controller.ImageSize.Width;
+            int imageHeight = _controller.ImageSize.Height;
 
-            int xx = Angle == 0 || Angle == 180 ? sw : sh;
-            int yy = Angle == 0 || Angle == 180 ? sh : sw;
+            int width = Angle == 0 || Angle == 180 ? imageWidth : imageHeight;
+            int height = Angle == 0 || Angle == 180 ? imageHeight : imageWidth;
 
             if (Angle == 270)
             {
-                int hh = p1.Y;
-                // At 270 degrees (x,y) becomes (y, yy - x) before the final mirror. The flips are
+                int oldValue = p.Y;
+                // At 270 degrees (x,y) becomes (y, height - x) before the final mirror. The flips are
                 // applied to the swapped axes: VFlip acts on X and HFlip on Y.
-                p1.Y = yy - p1.X;
-                p1.X = hh;
+                p.Y = height - p.X;
+                p.X = oldValue;
 
                 if (VFlip)
-                    p1.X = xx - p1.X;
+                    p.X = width - p.X;
                 if (HFlip)
-                    p1.Y = yy - p1.Y;
+                    p.Y = height - p.Y;
             }
             else if (Angle == 90)
             {
-                int hh = p1.X;
-                p1.X = xx - p1.Y;
-                p1.Y = hh;
+                int oldValue = p.X;
+                p.X = width - p.Y;
+                p.Y = oldValue;
 
                 if (VFlip)
-                    p1.X = xx - p1.X;
+                    p.X = width - p.X;
                 if (HFlip)
-                    p1.Y = yy - p1.Y;
+                    p.Y = height - p.Y;
             }
             else if (Angle == 0)
             {
-                p1.X = xx - p1.X;
-                p1.Y = yy - p1.Y;
+                p.X = width - p.X;
+                p.Y = height - p.Y;
 
                 if (HFlip)
-                    p1.X = xx - p1.X;
+                    p.X = width - p.X;
                 if (VFlip)
-                    p1.Y = yy - p1.Y;
+                    p.Y = height - p.Y;
             }
             else if (Angle == 180)
             {
                 if (HFlip)
-                    p1.X = xx - p1.X;
+                    p.X = width - p.X;
                 if (VFlip)
-                    p1.Y = yy - p1.Y;
+                    p.Y = height - p.Y;
             }
 
             // The final X mirror applies to every angle. At 0 degrees it cancels the first X
             // mirror, leaving only Y flipped. Example: 640x480 image, point (100,50), no flips:
             // data point (100,430). Angles other than 0, 90, 180 and 270 get only this final
             // mirror.
-            return _controller.WindowPointFromDataPoint(new PointF(xx - p1.X, p1.Y));
+            return _controller.WindowPointFromDataPoint(new PointF(width - p.X, p.Y));
         }
 
 
@@ -1576,7 +1576,7 @@ namespace ScrollZoomWindow
             _errorInfo.TextAlign = ContentAlignment.MiddleCenter;
         }
 
-        private void UpdateZoomTexture()
+        private void ShowZoomInfo()
         {
             _lblZoomInfo.Alpha = 1;
         }
@@ -1614,11 +1614,11 @@ namespace ScrollZoomWindow
         /// While ControlEnable is set, every cursor request shows a cross unless the second
         /// argument is false, as MouseLeave passes.
         /// </summary>
-        void SetCursor(Cursor c, bool bla = true)
+        void SetCursor(Cursor c, bool allowCross = true)
         {
             if (ControlEnable)
             {
-                if (bla)
+                if (allowCross)
                 {
                     Cursor.Current = Cursors.Cross;
                     return;

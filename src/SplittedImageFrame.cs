@@ -109,27 +109,27 @@ namespace ScrollZoomWindow
                         // The row offset multiplies stride by FrameSize.Width and not by Height;
                         // these are equal only because tiles are square.
                         var offset = top + stride * FrameSize.Width * h + (FrameSize.Width * 4* w);
-                        var bitmapLibWidth = w * FrameSize.Width;
-                        var bitmapLibHeight = h * FrameSize.Height;
-                        var libReadWidth = FrameSize.Width;
-                        var libReadHeight = FrameSize.Height;
+                        var tileLeft = w * FrameSize.Width;
+                        var tileTop = h * FrameSize.Height;
+                        var readWidth = FrameSize.Width;
+                        var readHeight = FrameSize.Height;
 
-                        if (bitmapLibWidth < bmpWidth && bitmapLibHeight < bmpHeight)
+                        if (tileLeft < bmpWidth && tileTop < bmpHeight)
                         {
                             // Edge tiles copy only the part inside the bitmap; at width 1100 the
                             // third column reads 1100 minus 1024, which is 76 px.
-                            if (bitmapLibWidth + FrameSize.Width > bmpWidth)
+                            if (tileLeft + FrameSize.Width > bmpWidth)
                             {
-                                libReadWidth = FrameSize.Width - (bitmapLibWidth + FrameSize.Width - bmpWidth);
+                                readWidth = FrameSize.Width - (tileLeft + FrameSize.Width - bmpWidth);
                             }
-                            if (bitmapLibHeight + FrameSize.Height > bmpHeight)
+                            if (tileTop + FrameSize.Height > bmpHeight)
                             {
-                                libReadHeight = FrameSize.Height - (bitmapLibHeight + FrameSize.Height - bmpHeight);
+                                readHeight = FrameSize.Height - (tileTop + FrameSize.Height - bmpHeight);
                             }
 
                             _textures[h][w].UpdateContent(
                                  offset
-                                , new Size(libReadWidth, libReadHeight)
+                                , new Size(readWidth, readHeight)
                                 , stride);
                             // Each tile's handle is its offset from the image center, in tile
                             // steps leftward and upward, so that all tiles drawn at the same x and
