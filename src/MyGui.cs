@@ -177,7 +177,7 @@ namespace ScrollZoomWindow
                 var now = TimeSpan.FromTicks(DateTime.UtcNow.Ticks).TotalMilliseconds;
                 var diff = now - _fadeTime;
                 diff = Math.Min(diff, _fadeTime);
-                Alpha = Math.Min(1, (float)diff / (float)FadeInTime);
+                Alpha = Math.Min(1, (float)diff / FadeInTime);
                 if (Alpha > 0)
                 {
                     Visible = true;
@@ -192,7 +192,7 @@ namespace ScrollZoomWindow
                 diff -= FadeDelay;
                 if (diff > 0)
                 {
-                    Alpha = Math.Max(0, 1 - (float)diff / (float)FadeOutTime);
+                    Alpha = Math.Max(0, 1 - (float)diff / FadeOutTime);
                     if (Alpha == 0)
                     {
                         _fadeOut = false;
@@ -356,7 +356,7 @@ namespace ScrollZoomWindow
                 int intervalCount = (int)((realWidth - BorderWidth) / interval);
                 // The fraction is Value's distance above Minimum over the range; at Value 50 of
                 // 0 to 100 it gives 10 of 20 cells.
-                int viewableInterval = (int)((float)intervalCount * ((float)(val - Minimum) / (float)(Maximum - Minimum)));
+                int viewableInterval = (int)(intervalCount * ((float)(val - Minimum) / (Maximum - Minimum)));
 
 
 
@@ -466,12 +466,12 @@ namespace ScrollZoomWindow
                 for (int i = 0; i < count; i++)
                 {
                     // Util.Math2.Sin and Cos are passed degrees, in steps of 30.
-                    var x = -Util.Math2.Sin((float)(dot * interval)) * 50.0f;
-                    var y = +Util.Math2.Cos((float)(dot * interval)) * 50.0f;
+                    var x = -Util.Math2.Sin(dot * interval) * 50.0f;
+                    var y = +Util.Math2.Cos(dot * interval) * 50.0f;
 
                     // The leading dot i=0 is the largest and brightest; trailing dots shrink to
                     // half size and dim toward gray 100, which gives the tail effect.
-                    var weight = 1.0f-(float)i / (float)count;
+                    var weight = 1.0f-(float)i / count;
                     var size = 12.0f * (0.5f + 0.5f*weight);
                     var halfSize = size * 0.5f;
 

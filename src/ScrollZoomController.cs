@@ -75,7 +75,7 @@ namespace ScrollZoomWindow
 			RectangleF renderRect = CalcRenderRect();
 			// The smallest scale that fits the image with a 15 px margin. A 415x315 window with
 			// 800x600 data gives min(0.5, 0.5) = 0.5.
-			float minScale = Math.Min((float)(bounds.Width - 15) / (float)DataSize.Width, (float)(bounds.Height - 15) / (float)DataSize.Height);
+			float minScale = Math.Min((float)(bounds.Width - 15) / DataSize.Width, (float)(bounds.Height - 15) / DataSize.Height);
 			// set zoom to far 
 			if (_scale < minScale)
 			{

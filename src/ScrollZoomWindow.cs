@@ -171,7 +171,7 @@ namespace ScrollZoomWindow
             {
                 OnUpdateZoomInfo();
                 Redraw();
-                _timer.Change(32, -1);
+                _timer.Change(32, Timeout.Infinite);
             },
             null,
             Timeout.Infinite,
@@ -222,8 +222,8 @@ namespace ScrollZoomWindow
                 _renderThread.Start();
 
                 // Trigger repaint.
-                _timer.Change(32, -1);
-                _timerRoiInfo.Change(32, -1);
+                _timer.Change(32, Timeout.Infinite);
+                _timerRoiInfo.Change(32, Timeout.Infinite);
             }
         }
 
@@ -361,7 +361,7 @@ namespace ScrollZoomWindow
                 RectangleF mouseRect = new RectangleF(e.X - 4, e.Y - 4, 8, 8);
                 PointF mousePos = new PointF(e.X - (_controller.DrawingOrigin.X), e.Y - (_controller.DrawingOrigin.Y));
 
-                PointF p = PointAbsoluteToRelative(new PointF(e.X - (_controller.DrawingOrigin.X), e.Y - (_controller.DrawingOrigin.Y)));
+                PointF p = PointAbsoluteToRelative(mousePos);
                 // In this mode every click starts a new zero-sized region at the click point.
                 // Dragging then moves its bottom-right corner.
                 if (ControlEnable)
@@ -454,8 +454,6 @@ namespace ScrollZoomWindow
             }
             else if (_lockCropRect != eCropLock.None && e.Button == MouseButtons.Left)
             {
-                PointF newPos = new PointF(e.X, e.Y);
-
                 PointF imagepos = new PointF(e.X - (_controller.DrawingOrigin.X), e.Y - (_controller.DrawingOrigin.Y));
                 PointF p = PointAbsoluteToRelative(imagepos);
 
@@ -550,7 +548,7 @@ namespace ScrollZoomWindow
             else
             {
                 // Hover uses a 5x5 box, smaller than the 8x8 box used when pressing.
-                UpdateCursor(new RectangleF(e.X - 2, e.Y - 2, 5, 5), RectRelativeToAbsolute());
+                UpdateCursor(mouseRect, RectRelativeToAbsolute());
             }
         }
 
@@ -1117,8 +1115,7 @@ namespace ScrollZoomWindow
         {
             get
             {
-                PointF origin = _controller.DrawingOrigin;
-                return new PointF(origin.X, _controller.DrawingOrigin.Y);
+                return _controller.DrawingOrigin;
             }
         }
 
@@ -1197,9 +1194,6 @@ namespace ScrollZoomWindow
             // The value grows by one every 30 ms. The bar is centred horizontally, 75 px above the
             // middle.
             _progressAutoFocus.Value += 1;
-            Size s = Size;
-            PointF center = new PointF((float)s.Width / 2, (float)Size.Height / 2);
-
             _progressAutoFocus.Location =
             new Point((int)(Size.Width / 2.0f - _progressAutoFocus.Size.Width / 2),
             (int)(Size.Height / 2.0f) - 75);
@@ -1463,18 +1457,18 @@ namespace ScrollZoomWindow
                     _startFadeOut = true;
                     // The timer always re-arms itself, so this callback runs for the whole life of
                     // the control.
-                    _timerRoiInfo.Change(750, -1);
+                    _timerRoiInfo.Change(750, Timeout.Infinite);
                 }
                 else
                 {
                     _lblRegionInfo.Alpha = Math.Min(1, Math.Max(0, _lblRegionInfo.Alpha + _roiInfoAlphaStep));
-                    _timerRoiInfo.Change(32, -1);
+                    _timerRoiInfo.Change(32, Timeout.Infinite);
                 }
             }
             else
             {
                 _lblRegionInfo.Alpha = Math.Min(1, Math.Max(0, _lblRegionInfo.Alpha + _roiInfoAlphaStep));
-                _timerRoiInfo.Change(32, -1);
+                _timerRoiInfo.Change(32, Timeout.Infinite);
             }
 
             if (_lblRegionInfo.Alpha > 0)
@@ -1595,8 +1589,7 @@ namespace ScrollZoomWindow
                             dst.PixelFormat);
 
             byte* pSrc, pDst;
-            IntPtr scan0 = srcLck.Scan0;
-            pSrc = (byte*)scan0.ToPointer();
+            pSrc = (byte*)srcLck.Scan0.ToPointer();
             pDst = (byte*)dstLck.Scan0.ToPointer();
             // Copies Stride * height bytes in one block, so both bitmaps must have the same size
             // and pixel format and therefore the same stride. Example: 640x480 at 24 bpp: stride

@@ -27,7 +27,7 @@ namespace ScrollZoomWindow
         {
             _renderer = renderer;
             Size = new Size(width, height);
-            FrameSize = new Size(MaxSize.Width, MaxSize.Height);
+            FrameSize = MaxSize;
             
             // いるだけのテクスチャ上限
             _mapWidth = width / MaxSize.Width;
