@@ -726,7 +726,12 @@ namespace ScrollZoomWindow
 
                 // Clearing _newImage makes Live state draw nothing until the next UpdateImage
                 // supplies a frame. This is also why the value is not compared with the old state.
-                lock (_lock) { if (_newImage != null) _newImage.Dispose(); _newImage = null; }
+                lock (_lock)
+                {
+                    if (_newImage != null)
+                        _newImage.Dispose();
+                    _newImage = null;
+                }
             }
         }
 
